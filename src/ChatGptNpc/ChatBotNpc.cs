@@ -134,6 +134,8 @@ namespace ChatGptNpc
 				SpeechRecognitionError;
 			elSpeechRecognition.FinalResultDetectedEvent +=
 				GetSpeechToTextResult;
+			elSpeechRecognition.StreamingRecognitionStartedEvent += SpeechRecognitionStarted;
+			elSpeechRecognition.StreamingRecognitionEndedEvent += SpeechRecognitionEnded;
 			chatGptHandler.onResponseSuccess += GetChatGptResult;
 			chatGptHandler.onResponseError += GetChatGptError;
 			if (googleAPIsTts)
@@ -161,6 +163,8 @@ namespace ChatGptNpc
 				SpeechRecognitionError;
 			elSpeechRecognition.FinalResultDetectedEvent -=
 				GetSpeechToTextResult;
+			elSpeechRecognition.StreamingRecognitionStartedEvent -= SpeechRecognitionStarted;
+			elSpeechRecognition.StreamingRecognitionEndedEvent -= SpeechRecognitionEnded;
 
 			chatGptHandler.onResponseSuccess -= GetChatGptResult;
 			chatGptHandler.onResponseError -= GetChatGptError;
@@ -214,7 +218,7 @@ namespace ChatGptNpc
 
 		private void GetSpeechToTextResult(string finalResult)
 		{
-			if (string.IsNullOrEmpty(finalResult.Trim()))
+			if (string.IsNullOrEmpty(finalResult?.Trim()))
 				return;
 
 			if (speechResultText)
@@ -431,12 +435,12 @@ namespace ChatGptNpc
 		}
 
 		/// <summary>
-		/// Replaces the queue rather than clearing it, so the non-null list keeps GetChatGptResult
-		/// from restarting the coroutine.
+		/// Clears the queue but leaves it null until the playback coroutine has started, so that
+		/// GetChatGptResult still starts it.
 		/// </summary>
 		private void ResetBotSpeech()
 		{
-			speechQueue = new List<string>();
+			speechQueue?.Clear();
 			speechAudioSource.Stop();
 			firstAudioPlayed = false;
 			tokenCounter = 0;
