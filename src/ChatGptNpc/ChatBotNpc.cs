@@ -353,7 +353,8 @@ namespace ChatGptNpc
 
 		/// <summary>
 		/// Every 0.5 s sends the next phrase when unmuted, idle and silent. SpeechQueueEmpty fires
-		/// once per drain, after the queue is empty and playback has stopped.
+		/// once per drain, after the queue is empty, the last phrase's audio has come back and its
+		/// playback has stopped.
 		/// </summary>
 		private IEnumerator PlaySpeechQueue()
 		{
@@ -378,7 +379,7 @@ namespace ChatGptNpc
 				{
 					if (speechQueue.Count == 0)
 					{
-						if (!speechAudioSource.isPlaying)
+						if (!speechAudioSource.isPlaying && !sendingSpeechRequest)
 						{
 							queueEmpty = true;
 							SpeechQueueEmpty?.Invoke();
