@@ -47,7 +47,7 @@ public class NpcTests : StandInTest
 
         scene.npc.UnmuteBot();
         ChatGptHandler.Instance.SendQuestion("One two three four five six seven eight nine ten.", false, null, null);
-        Player.Run(() => scene.answer.text.StartsWith("One"), 10);
+        Assert.True(Player.Run(() => scene.answer.text.Contains("One"), 10));
         scene.npc.StopAnswer();
         Assert.False(Player.Run(() => source.isPlaying || scene.answer.text != "", 1.5));
     }
