@@ -35,7 +35,7 @@ public class ChatGptTests : StandInTest
     {
         // A chat service that keeps each request and answers "Hi" in two chunks, and serves a payload.
         var requests = new List<JObject>();
-        var app = WebApplication.Create();
+        await using var app = WebApplication.Create();
         app.Urls.Add("http://127.0.0.1:0");
         app.MapGet("/payload", () => "{\"model\":\"m\",\"messages\":[{\"role\":\"system\",\"content\":\"I am {npc}.\"}]}");
         app.MapPost("/v1/chat/completions", async (HttpContext http) =>
