@@ -76,9 +76,10 @@ namespace ChatGptNpc
             }
             onResponseSuccess?.Invoke("\n");
 
+            var answerText = answer.ToString();
             history.Add(new ChatGptPayload.Message { role = "user", content = question });
-            history.Add(new ChatGptPayload.Message { role = "assistant", content = answer.ToString() });
-            foreach (var responseAction in context.ResponseActions.Where(action => answer.ToString().Contains(action.keyword)).ToList())
+            history.Add(new ChatGptPayload.Message { role = "assistant", content = answerText });
+            foreach (var responseAction in context.ResponseActions.Where(action => answerText.Contains(action.keyword)).ToList())
             {
                 responseAction.eventAction.Invoke();
             }
@@ -130,7 +131,7 @@ namespace ChatGptNpc
         {
             private readonly Action<string> onChunk;
             private readonly Decoder decoder = Encoding.UTF8.GetDecoder();
-            private readonly StringBuilder pending = new StringBuilder();
+            private string pending = "";
 
             public AnswerStream(Action<string> onChunk)
             {
@@ -140,12 +141,12 @@ namespace ChatGptNpc
             protected override bool ReceiveData(byte[] data, int dataLength)
             {
                 var chars = new char[decoder.GetCharCount(data, 0, dataLength)];
-                pending.Append(chars, 0, decoder.GetChars(data, 0, dataLength, chars, 0));
+                pending += new string(chars, 0, decoder.GetChars(data, 0, dataLength, chars, 0));
                 int end;
-                while ((end = pending.ToString().IndexOf('\n')) >= 0)
+                while ((end = pending.IndexOf('\n')) >= 0)
                 {
-                    var line = pending.ToString(0, end).Trim();
-                    pending.Remove(0, end + 1);
+                    var line = pending.Substring(0, end).Trim();
+                    pending = pending.Substring(end + 1);
                     if (line.StartsWith("data: {"))
                     {
                         var content = (string)JObject.Parse(line.Substring(6)).SelectToken("choices[0].delta.content");
