@@ -34,7 +34,7 @@ public static class CloudStandIn
         {
             if (http.Request.Headers.Authorization.ToString().Split(' ') is not ["Bearer", { Length: > 0 }])
                 return Results.Unauthorized();
-            var body = JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
+            var body = await Body(http);
             var question = (string)body["messages"].Last(message => (string)message["role"] == "user")["content"];
             http.Response.ContentType = "text/event-stream";
             foreach (Match word in Regex.Matches(question, @"\s*\S+"))
@@ -68,7 +68,7 @@ public static class CloudStandIn
         {
             if (string.IsNullOrEmpty(http.Request.Headers["xi-api-key"]))
                 return Results.Unauthorized();
-            var body = JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
+            var body = await Body(http);
             var wav = await Speak((string)body["text"]);
             // espeak-ng speaks 16-bit mono at 22050 Hz: pcm_22050 is its data after the 44-byte header.
             return Results.Bytes(wav[44..], "audio/pcm");
@@ -78,11 +78,12 @@ public static class CloudStandIn
         {
             if (string.IsNullOrEmpty(http.Request.Query["key"]))
                 return Results.StatusCode(403);
-            var body = JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
+            var body = await Body(http);
             var ssml = (string)body.SelectToken("input.ssml");
+            var language = (string)body.SelectToken("voice.languageCode");
             var options = new List<string> { "-s", ((int)(175 * (double)body.SelectToken("audioConfig.speakingRate"))).ToString() };
-            if (!string.IsNullOrEmpty((string)body.SelectToken("voice.languageCode")))
-                options.AddRange(new[] { "-v", ((string)body.SelectToken("voice.languageCode")).ToLowerInvariant() });
+            if (!string.IsNullOrEmpty(language))
+                options.AddRange(new[] { "-v", language.ToLowerInvariant() });
             if (ssml != null)
                 options.Add("-m");
             var wav = await Speak(ssml ?? (string)body.SelectToken("input.text"), options.ToArray());
@@ -92,6 +93,8 @@ public static class CloudStandIn
         await app.StartAsync();
         return app.Urls.First();
     }
+
+    static async Task<JObject> Body(HttpContext http) => JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
 
     /// <summary>espeak-ng reads the text from standard input and writes a WAV file.</summary>
     static async Task<byte[]> Speak(string text, params string[] options)
