@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ChatGptNpc;
+using FrostweepGames.Plugins.GoogleCloud.TextToSpeech;
 using UnityEngine;
 using Xunit;
 
@@ -37,6 +38,26 @@ public class NpcTests : StandInTest
     }
 
     [Fact]
+    public void GoogleSpeaksWhenElevenLabsIsChosenButMissing()
+    {
+        Player.Set(scene.npc, "ttsSystemFirstChoice", ChatBotNpc.TtsSystem.ElevenLabsAPI);
+        typeof(ElevenlabsTts).GetProperty("Instance").SetValue(null, null);
+        ChatGptHandler.Instance.SendQuestion("Hello there. How are you?", false, null, null);
+        Assert.Equal(2, scene.Speak().Count);
+    }
+
+    [Fact]
+    public void AFailedGoogleSynthesisDoesNotStopTheQueue()
+    {
+        Player.Set(GCTextToSpeech.Instance, "apiKey", "");
+        ChatGptHandler.Instance.SendQuestion("Hello there. How are you?", false, null, null);
+        Assert.Empty(scene.Speak());
+        Player.Set(GCTextToSpeech.Instance, "apiKey", "stand-in");
+        ChatGptHandler.Instance.SendQuestion("Hello.", false, null, null);
+        Assert.Single(scene.Speak());
+    }
+
+    [Fact]
     public void MutedNpcSaysNothingAndStopAnswerClearsTheAnswer()
     {
         var source = scene.npc.GetComponent<AudioSource>();
@@ -61,7 +82,6 @@ public class NpcTests : StandInTest
         Player.Run(() => scene.answer.text.EndsWith("\n"), 10);
         Assert.Equal(new[] { "one two", " three four five." }, scene.npc.Queue);
 
-        scene.npc.MuteBot();
         scene.npc.UnmuteBot();
         ChatGptHandler.Instance.SendQuestion("[wave]", false, null, null);
         Assert.Empty(scene.Speak());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Security;
 using System.Text.RegularExpressions;
 using FrostweepGames.Plugins.GoogleCloud.TextToSpeech;
 using FrostweepGames.Plugins.GoogleCloud.TextToSpeech.Enumerators;
@@ -142,11 +143,12 @@ namespace ChatGptNpc
 			{
 				googleAPIsTts.SynthesizeSuccessEvent +=
 					GetVoiceResultGoogleAPIs;
-				// Failed Google synthesis is ignored, so sendingSpeechRequest stays true and the
-				// queue stops advancing until another audio result clears it.
+				// A failed Google synthesis of this component's request frees the queue for the
+				// next phrase; it is not spoken by the other service.
 				googleAPIsTts.SynthesizeFailedEvent += (s, l) =>
 				{
-					return;
+					if (speechRequestIdQueue.Remove(l))
+						sendingSpeechRequest = false;
 				};
 			}
 
@@ -297,7 +299,7 @@ namespace ChatGptNpc
 
 		/// <summary>
 		/// Exactly one request is in flight: sendingSpeechRequest blocks the queue until an audio
-		/// callback clears it.
+		/// or failure callback clears it.
 		/// </summary>
 		private void Synthesize(string text)
 		{
@@ -315,7 +317,7 @@ namespace ChatGptNpc
 						}, inSsml: false, requestId: 0, speakingRate: speakingRate,
 						pitch: googleAPIsVoiceSettings.naturalSampleRateHertz));
 				}
-				else if (ElevenlabsTts.Instance)
+				else
 				{
 					ElevenlabsTts.Instance.GetAudio(text, elevenLabsVoiceId, elevenLabsVoiceSettings);
 				}
@@ -334,26 +336,26 @@ namespace ChatGptNpc
 				}
 				else if (googleAPIsTts)
 				{
-					// As SSML the text gets a speak wrapper, and every "its", including inside
-					// longer words, is read verbatim.
-					text = "<speak>" + Regex.Replace(text, "its",
+					// As SSML the text is escaped and gets a speak wrapper, and the word "its" is read
+					// verbatim.
+					text = "<speak>" + Regex.Replace(SecurityElement.Escape(text), @"\bits\b",
 						"<say-as interpret-as=\"verbatim\">its</say-as>",
 						RegexOptions.IgnoreCase) + "</speak>";
-					googleAPIsTts.Synthesize(text,
+					speechRequestIdQueue.Add(googleAPIsTts.Synthesize(text,
 						new VoiceConfig
 						{
 							gender = googleAPIsVoiceSettings.ssmlGender,
 							languageCode = googleAPIsVoiceSettings.languageCodes[0],
 							name = googleAPIsVoiceSettings.name
 						}, inSsml: true, requestId: 0, speakingRate: speakingRate,
-						pitch: googleAPIsVoiceSettings.naturalSampleRateHertz);
+						pitch: googleAPIsVoiceSettings.naturalSampleRateHertz));
 				}
 			}
 		}
 
 		/// <summary>
 		/// Every 0.5 s sends the next phrase when unmuted, idle and silent. SpeechQueueEmpty fires
-		/// once per drain, after the queue is empty, the last phrase's audio has come back and its
+		/// once per drain, after the queue is empty, the last phrase's request has finished and its
 		/// playback has stopped.
 		/// </summary>
 		private IEnumerator PlaySpeechQueue()
