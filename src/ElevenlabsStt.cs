@@ -39,13 +39,14 @@ public class ElevenlabsStt : MonoBehaviour
 
     public async void StopRecording()
     {
-        if (!Microphone.IsRecording(microphoneDevice)) return;
+        if (clip == null) return;
 
         Microphone.End(microphoneDevice);
 
         try
         {
             var wav = SavWav.GetWav(clip, out var length, true);
+            clip = null;
             // Falls back to the inspector config when recording started with a null config.
             if (activeConfig == null)
             {
@@ -61,7 +62,7 @@ public class ElevenlabsStt : MonoBehaviour
             StreamingRecognitionFailedEvent?.Invoke(e.ToString());
         }
 
-        // Raised after both success and failure, but not when nothing was recording.
+        // Raised after both success and failure, but not when no recording was started.
         StreamingRecognitionEndedEvent?.Invoke();
     }
 

@@ -66,6 +66,7 @@ public class NpcTests : StandInTest
         Assert.False(Player.Run(() => source.isPlaying, 2));
         Assert.EndsWith("\n", scene.answer.text);
 
+        scene.npc.MuteBot();
         scene.npc.UnmuteBot();
         ChatGptHandler.Instance.SendQuestion("One two three four five six seven eight nine ten.", false, null, null);
         Assert.True(Player.Run(() => scene.answer.text.Contains("One"), 10));
@@ -82,6 +83,7 @@ public class NpcTests : StandInTest
         Player.Run(() => scene.answer.text.EndsWith("\n"), 10);
         Assert.Equal(new[] { "one two", " three four five." }, scene.npc.Queue);
 
+        scene.npc.MuteBot();
         scene.npc.UnmuteBot();
         ChatGptHandler.Instance.SendQuestion("[wave]", false, null, null);
         Assert.Empty(scene.Speak());
