@@ -101,6 +101,8 @@ public class NpcTests : StandInTest
             Player.Set(stt, "apiKey", key);
             stt.SetMicrophoneDevice(stt.GetMicrophoneDevices().Single());
             stt.StartStreamingRecognition(null);
+            if (key != "")
+                Microphone.End(stt.microphoneDevice); // the 20 s clip is full, so the microphone has stopped
             stt.StopRecording();
             Player.Run(() => results.Count == (key == "" ? 2 : 1), 30);
         }
