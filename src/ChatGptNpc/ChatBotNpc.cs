@@ -363,14 +363,14 @@ namespace ChatGptNpc
 			var queueEmpty = false;
 			while (true)
 			{
-				if (!botMuted && (!sendingSpeechRequest) &&
-				    (!speechAudioSource.isPlaying) && (speechQueue.Count > 0))
+				if (!botMuted && !sendingSpeechRequest &&
+				    !speechAudioSource.isPlaying && speechQueue.Count > 0)
 				{
 					var item = speechQueue[0];
 					speechQueue.RemoveAt(0);
 
 					// Items wrapped in square brackets are dropped without being spoken.
-					if ((!item.StartsWith("[")) || (!item.EndsWith("]")))
+					if (!item.StartsWith("[") || !item.EndsWith("]"))
 						Synthesize(item);
 
 					queueEmpty = false;
@@ -449,7 +449,6 @@ namespace ChatGptNpc
 			tokenCounter = 0;
 			totalText.text = null;
 			lastPhraseIndex = 0;
-			speechAudioSource.Stop();
 		}
 
 		/// <summary>
