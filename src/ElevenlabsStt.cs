@@ -1,5 +1,4 @@
 using System;
-using System.Net.Security;
 using System.Threading.Tasks;
 using UnityEngine;
 using System.Text;
