@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ChatGptNpc;
@@ -40,7 +39,7 @@ public class ChatGptTests : StandInTest
         app.MapGet("/payload", () => "{\"model\":\"m\",\"messages\":[{\"role\":\"system\",\"content\":\"I am {npc}.\"}]}");
         app.MapPost("/v1/chat/completions", async (HttpContext http) =>
         {
-            requests.Add(JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync()));
+            requests.Add(await CloudStandIn.Body(http));
             return "data: {\"choices\":[{\"delta\":{\"content\":\"H\"}}]}\n\ndata: {\"choices\":[{\"delta\":{\"content\":\"i\"}}]}\n\ndata: [DONE]\n\n";
         });
         await app.StartAsync();

@@ -94,7 +94,7 @@ public static class CloudStandIn
         return app.Urls.First();
     }
 
-    static async Task<JObject> Body(HttpContext http) => JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
+    public static async Task<JObject> Body(HttpContext http) => JObject.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
 
     /// <summary>espeak-ng reads the text from standard input and writes a WAV file.</summary>
     static async Task<byte[]> Speak(string text, params string[] options)
