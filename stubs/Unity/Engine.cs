@@ -159,10 +159,10 @@ namespace UnityEngine
         /// <summary>Sets a field, private ones too, as a scene's saved values would.</summary>
         public static void Set(object target, string field, object value)
         {
-            var type = target.GetType();
-            while (type.GetField(field, Members) == null)
-                type = type.BaseType;
-            type.GetField(field, Members).SetValue(target, value);
+            FieldInfo info = null;
+            for (var type = target.GetType(); info == null; type = type.BaseType)
+                info = type.GetField(field, Members);
+            info.SetValue(target, value);
         }
 
         static void Frame()
@@ -209,10 +209,10 @@ namespace UnityEngine
 
         internal static void Send(MonoBehaviour target, string message, params object[] args)
         {
-            var type = target.GetType();
-            while (type != typeof(MonoBehaviour) && type.GetMethod(message, Members | BindingFlags.DeclaredOnly) == null)
-                type = type.BaseType;
-            if (type.GetMethod(message, Members | BindingFlags.DeclaredOnly)?.Invoke(target, args) is IEnumerator routine)
+            MethodInfo method = null;
+            for (var type = target.GetType(); method == null && type != typeof(MonoBehaviour); type = type.BaseType)
+                method = type.GetMethod(message, Members | BindingFlags.DeclaredOnly);
+            if (method?.Invoke(target, args) is IEnumerator routine)
                 target.StartCoroutine(routine);
         }
 
